@@ -128,5 +128,17 @@ namespace DWGDBXEngineWrapper
             Dispose(true);
             GC.SuppressFinalize(this);
         }
+
+        /// <summary>
+        /// Releases the engine file once; a path-only entry has none.
+        /// </summary>
+        protected virtual unsafe void Dispose(bool disposing)
+        {
+            if (m_dwgRefFile != null)
+            {
+                NativeMethods.FreeFile((AcDwgDepends.File*)m_dwgRefFile);
+                m_dwgRefFile = null;
+            }
+        }
 	}
 }

@@ -266,7 +266,7 @@ namespace Autodesk.DataManagement.Common.FileOperationProvider.AutoCAD
 
             // Extract Property UseETransmit.  This will determine whether we use ETransmit to extract our dependencies.
             bool withETransmit = false;
-            DWGDBXEngineWrapper.ACADUtility.DwgFileType dwgFileType = DWGDBXEngineWrapper.ACADUtility.DwgFileType.UNRECOGNIZED;
+            DWGDBXEngineWrapper.ACADUtility.DwgFileType dwgFileType = DWGDBXEngineWrapper.ACADUtility.DwgFileType.Unrecognized;
             IEnumerable<DWGDBXEngineWrapper.DependentFile> children;
             bool useEtransmit = GetUseETransmitFromProperty(properties);
             if (useEtransmit)

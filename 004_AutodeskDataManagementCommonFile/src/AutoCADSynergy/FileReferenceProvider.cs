@@ -151,11 +151,11 @@ namespace Autodesk.DataManagement.Common.FileOperationProvider.AutoCADSynergy
                                 foreach (var updInvRef in invReferences)
                                 {
                                     string synRefId = SYNERGY_REFID_PREFIX + updInvRef.Reference.RefId;
-                                    // One Updated reference is enough to write redirections back;
-                                    // references with other statuses are still reported.
+                                    // One reference updated with Success is enough to write
+                                    // redirections back; references with other statuses are still reported.
                                     if (!isSuccess)
                                     {
-                                        if (updInvRef.Status == UpdatedFileReference.StatusEnum.Updated)
+                                        if (updInvRef.Status == UpdatedFileReference.StatusEnum.Success)
                                         {
                                             isSuccess = true;
                                         }
