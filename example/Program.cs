@@ -72,11 +72,7 @@ namespace Example
                 GetReferencesResult result = provider.GetFirstLevelReferences(file, properties);
                 foreach (FileReference r in result.References)
                 {
-                    Console.WriteLine(r.RefId + "\t" + r.Path + "\t" + r.Support);
-                    foreach (KeyValuePair<string, object> meta in r.MetaData)
-                    {
-                        Console.WriteLine("\t" + meta.Key + "=" + meta.Value);
-                    }
+                    Print(r, r.Support.ToString());
                 }
                 Print(result.Properties);
             }
@@ -85,7 +81,7 @@ namespace Example
                 UpdateReferencesResult result = provider.UpdateReferences(file, references, properties);
                 foreach (UpdatedFileReference r in result.References)
                 {
-                    Console.WriteLine(r.Reference.RefId + "\t" + r.Reference.Path + "\t" + r.Status + "\t" + r.Description);
+                    Print(r.Reference, r.Status + "\t" + r.Description);
                 }
                 Print(result.Properties);
             }
@@ -114,6 +110,15 @@ namespace Example
                 throw new ArgumentException("expected name=value, got '" + nameValue + "'");
             }
             return new[] { nameValue.Substring(0, at), nameValue.Substring(at + 1) };
+        }
+
+        private static void Print(FileReference r, string state)
+        {
+            Console.WriteLine(r.RefId + "\t" + r.Path + "\t" + state);
+            foreach (KeyValuePair<string, object> meta in r.MetaData)
+            {
+                Console.WriteLine("\t" + meta.Key + "=" + meta.Value);
+            }
         }
 
         private static void Print(IEnumerable<FileOperationProviderResultProperty> properties)
