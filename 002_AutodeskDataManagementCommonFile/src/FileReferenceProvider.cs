@@ -51,23 +51,26 @@ namespace Autodesk.DataManagement.Common.FileOperationProvider.AutoCAD
         }
 
         /// <summary>
-        /// Not locked, so two threads calling together on first use can each construct an instance
-        /// and the later one wins. Configuration from calls after the first is ignored.
+        /// Locked, so two threads calling together on first use get the same single instance and
+        /// the host starts once. Configuration from calls after the first is ignored.
         /// </summary>
         public static FileReferenceProvider GetInstance(FileOperationProviderConfiguration cfg)
         {
-            if (null == m_instance)
+            lock (m_lockObj)
             {
-                m_providerImplementationCfg = cfg;
-                m_instance = new FileReferenceProvider();
+                if (null == m_instance)
+                {
+                    m_providerImplementationCfg = cfg;
+                    m_instance = new FileReferenceProvider();
 
-                ///////////////
-                // UseETransmit
-                ///////////////
-                bool? useEtransmit = cfg.GetProviderPropertyValueAsBool(PropertyNames.Provider.UseETransmit);
-                // An absent setting leaves the default of true in place.
-                if (useEtransmit != null)
-                    m_UseEtransmit = useEtransmit.Value;
+                    ///////////////
+                    // UseETransmit
+                    ///////////////
+                    bool? useEtransmit = cfg.GetProviderPropertyValueAsBool(PropertyNames.Provider.UseETransmit);
+                    // An absent setting leaves the default of true in place.
+                    if (useEtransmit != null)
+                        m_UseEtransmit = useEtransmit.Value;
+                }
             }
             return m_instance;
         }

@@ -74,8 +74,7 @@ namespace Autodesk.DataManagement.Common.InventorFileReferenceProviderUtils
         private static FileOperationProvider.Interface.Core.Utils.Cache m_cache = new FileOperationProvider.Interface.Core.Utils.Cache();
         private static int m_last_PATH_VariableLength = -1;
         /// <summary>
-        /// Starts true and is only ever set to false, so once a mismatch is recorded, later reruns
-        /// cannot clear it for the life of the process.
+        /// Starts true; each rerun of the check resets it to true before looking for a mismatch.
         /// </summary>
         private static bool m_IsApprenticeObjectDBXVersionCompatibleWithExe = true;
         private static string m_IsApprenticeObjectDBXVersionCompatibleWithExe_Error = string.Empty;
@@ -117,9 +116,11 @@ namespace Autodesk.DataManagement.Common.InventorFileReferenceProviderUtils
             }
             else
             {
-                // The length is recorded before the check finishes, so an exception or an early
-                // return below still marks this PATH length as checked.
-                m_last_PATH_VariableLength = PATH_var.Length;
+                // A rerun replaces the previous results. The length is recorded only once the
+                // check has run to its end, so an exception or an early return below leaves this
+                // PATH length unchecked.
+                m_IsApprenticeObjectDBXVersionCompatibleWithExe = true;
+                m_IsApprenticeObjectDBXVersionCompatibleWithExe_Error = string.Empty;
             }
 
 
@@ -134,7 +135,7 @@ namespace Autodesk.DataManagement.Common.InventorFileReferenceProviderUtils
             }
 
             // A missing key, or a value that is not an IEnumerable<string>, both land here and
-            // skip the check without changing the cached result.
+            // skip the check without caching a result.
             if (loader_paths == null)
             {
                 // To be backwards compatible. In this situation we are to assume that a
@@ -262,6 +263,7 @@ namespace Autodesk.DataManagement.Common.InventorFileReferenceProviderUtils
                 }
             }
 
+            m_last_PATH_VariableLength = PATH_var.Length;
             errorMessage = m_IsApprenticeObjectDBXVersionCompatibleWithExe_Error;
             return m_IsApprenticeObjectDBXVersionCompatibleWithExe;
         }

@@ -67,11 +67,14 @@ namespace Autodesk.DataManagement.Common.FileOperationProvider.AutoCADSynergy
         public static FileReferenceProvider GetInstance(FileOperationProviderConfiguration cfg)
         {
             // The configuration is captured only on first creation; later calls ignore cfg and
-            // return the existing instance.
-            if (m_instance == null)
+            // return the existing instance. The lock lets only one caller create it.
+            lock (m_lockObj)
             {
-                m_providerImplementationCfg = cfg;
-                m_instance = new FileReferenceProvider();
+                if (m_instance == null)
+                {
+                    m_providerImplementationCfg = cfg;
+                    m_instance = new FileReferenceProvider();
+                }
             }
 
             return m_instance;
