@@ -147,7 +147,7 @@ namespace Autodesk.DataManagement.Common.FileOperationProvider.AutoCAD
                     // second child with an equal id would make Add throw.
                     Dictionary<string, FileReference> refMap = new Dictionary<string, FileReference>(StringComparer.InvariantCultureIgnoreCase);
 
-                    IDictionary<string, FileReference> refTmap =
+                    IDictionary<string, FileReference> requestedRefMap =
                         FileReference.CreateRefIdToClonedFileReferenceDictionary(
                             references, FileReference.UpdateSupport.Supported);
 
@@ -158,7 +158,7 @@ namespace Autodesk.DataManagement.Common.FileOperationProvider.AutoCAD
                         string refId = childFile.GetRefId().ToString();
                         // Children that the caller did not mention are left alone and get no entry
                         // in the result.
-                        if (refTmap.TryGetValue(refId, out r))
+                        if (requestedRefMap.TryGetValue(refId, out r))
                         {
                             // Path is unchanged
                             if (childFile.GetSourcePath().Equals(r.Path, StringComparison.InvariantCultureIgnoreCase))

@@ -193,8 +193,8 @@ namespace Autodesk.DataManagement.Common.InventorFileReferenceProviderUtils
                 // trailing slash or in another form counts as different.
                 if (String.Compare(apprenticePath, appLoc, true) != 0)
                 {
-                    DirectoryInfo iamin_diloc = new DirectoryInfo(appLoc);
-                    fis = iamin_diloc.GetFiles(search, SearchOption.TopDirectoryOnly);
+                    DirectoryInfo appLoc_dil = new DirectoryInfo(appLoc);
+                    fis = appLoc_dil.GetFiles(search, SearchOption.TopDirectoryOnly);
 
                     dllFoundInLoaderSearchPath = ((fis != null) && (fis.Length>0));
                 }
@@ -365,9 +365,9 @@ namespace Autodesk.DataManagement.Common.InventorFileReferenceProviderUtils
                     // Cache the file
                     apprentice.OpenDoc(file);
 
-                    Dictionary<string, ReferenceFileCacheEntry> tcRefFiles = apprentice.GetCacheReferencedFiles();
+                    Dictionary<string, ReferenceFileCacheEntry> cache_refs = apprentice.GetCacheReferencedFiles();
 
-                    foreach (KeyValuePair<string, ReferenceFileCacheEntry> kvp in tcRefFiles)
+                    foreach (KeyValuePair<string, ReferenceFileCacheEntry> kvp in cache_refs)
                     {
                         //
                         // Add some meta data for the file's references.
