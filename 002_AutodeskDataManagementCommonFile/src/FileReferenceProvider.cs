@@ -83,13 +83,10 @@ namespace Autodesk.DataManagement.Common.FileOperationProvider.AutoCAD
         /// </summary>
         public GetReferencesResult GetFirstLevelReferences(SourceFile file, IDictionary<string, object> properties)
         {
-            GetReferencesResult ret = null;
             List<FileReference> childRefs = new List<FileReference>();
 
             lock (m_lockObj)
             {
-                string parentFile = file.Name;
-
                 DWGDBXEngineWrapper.DependentFile parentDependentFile = null;
 
                 // Get the DependentFile[] depending on the UseETransmit property and whether it was set.
@@ -115,8 +112,7 @@ namespace Autodesk.DataManagement.Common.FileOperationProvider.AutoCAD
             }
             // Built outside the lock; it only reads the drawing type that GetChildren already
             // wrote into properties.
-            ret = new GetReferencesResult(Configuration, file, childRefs, GetOutputProviderProperties(properties));
-            return ret;
+            return new GetReferencesResult(Configuration, file, childRefs, GetOutputProviderProperties(properties));
         }
 
         public UpdateReferencesResult UpdateReferences(SourceFile file, IEnumerable<FileReferenceIn> references, IDictionary<string, object> properties)

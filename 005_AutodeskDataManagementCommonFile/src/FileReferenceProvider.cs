@@ -60,8 +60,7 @@ namespace Autodesk.DataManagement.Common.FileOperationProvider.Showcase
 
             // When no companion folder is found, the result carries an empty list rather than
             // null.
-            GetReferencesResult result = new GetReferencesResult(Configuration, file, fileReferences);
-            return result;
+            return new GetReferencesResult(Configuration, file, fileReferences);
         }
 
         /// <summary>
