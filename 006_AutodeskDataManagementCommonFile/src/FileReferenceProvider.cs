@@ -39,7 +39,7 @@ namespace Autodesk.DataManagement.Common.FileOperationProvider.Inventor
                 m_checkForInventorDWGObjectDBXcompatibility = false;
 
                 // check user settings for DWG file conpatibility check
-                bool? r = cfg.GetProviderPropertyValueAsBool("Inventor.ApprenticeAndObjectDBXCompatibilityForDWG.Check");
+                bool? r = cfg.GetProviderPropertyValueAsBool(PropertyNames.Provider.ApprenticeAndObjectDBXCompatibilityForDWGCheck);
                 if (r.HasValue)
                 {
                     m_checkForInventorDWGObjectDBXcompatibility = r.Value;
@@ -123,17 +123,17 @@ namespace Autodesk.DataManagement.Common.FileOperationProvider.Inventor
                 //if jobLevelProperetyExists -> compatibility check is performed by the ADMS server, we should replace the prop value
                 //if jobLevelProperetyExists doesn't exist -> compatibility check is performed by the plug-in, we should add the job
                 //level property to the collection assExist            
-                if (properties.ContainsKey("Inventor.ApprenticeAndObjectDBXCompatibilityForDWG.Check") == true)
+                if (properties.ContainsKey(PropertyNames.Provider.ApprenticeAndObjectDBXCompatibilityForDWGCheck) == true)
                 {
                     // The indexer overwrites an existing job-level value, so the provider setting
                     // wins over whatever the job sent.
-                    properties["Inventor.ApprenticeAndObjectDBXCompatibilityForDWG.Check"] = m_checkForInventorDWGObjectDBXcompatibility.Value;
+                    properties[PropertyNames.Provider.ApprenticeAndObjectDBXCompatibilityForDWGCheck] = m_checkForInventorDWGObjectDBXcompatibility.Value;
                 }
                 else
                 {
                     // Add throws on a duplicate key, which is why the key is tested first. The
                     // caller's dictionary is changed in place and must not be null or read-only.
-                    properties.Add("Inventor.ApprenticeAndObjectDBXCompatibilityForDWG.Check", m_checkForInventorDWGObjectDBXcompatibility.Value);
+                    properties.Add(PropertyNames.Provider.ApprenticeAndObjectDBXCompatibilityForDWGCheck, m_checkForInventorDWGObjectDBXcompatibility.Value);
                 }
             }
         }
